@@ -1,0 +1,124 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
+using norlatec.iKeyHelper;
+using Xunit;
+
+namespace iKeyHelper.Tests
+{
+    public class IKeyUtilTests : IDisposable
+    {
+        private const string IKEY_KEY = @"Software\Eport\Eport_Ikey";
+        private const string SERVICE_KEY = @"SYSTEM\CurrentControlSet\Services\IKeyService";
+        private readonly string strDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + Path.DirectorySeparatorChar;
+        private Process keyProcess;
+
+        public IKeyUtilTests()
+        {
+            Directory.CreateDirectory(strDir);
+        }
+
+        public void Dispose()
+        {
+            if (keyProcess != null && !keyProcess.HasExited)
+            {
+                keyProcess.Kill();
+            }
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(IKEY_KEY, true))
+            {
+                key?.DeleteValue("InstallPath", false);
+                key?.DeleteValue("InstallerVer", false);
+            }
+            Registry.LocalMachine.DeleteSubKeyTree(SERVICE_KEY, false);
+            Directory.Delete(strDir, true);
+        }
+
+        private static void RegisterService(string strImagePath, ServiceStatus status)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SERVICE_KEY))
+            {
+                key.SetValue("ImagePath", strImagePath);
+                key.SetValue("Status", (int)status, RegistryValueKind.DWord);
+            }
+        }
+
+        private static object ServiceStatusValue()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(SERVICE_KEY))
+            {
+                return key.GetValue("Status");
+            }
+        }
+
+        // A copy of /bin/sleep under the configured IKeyProcessName, waited for until it runs under that name.
+        private void StartKeyProcess()
+        {
+            string strProgram = strDir + ConfigurationUtil.GetIKeyProcessName();
+            File.Copy("/bin/sleep", strProgram);
+            keyProcess = Process.Start(strProgram, "60");
+            for (int i = 0; i < 100 && !Process.GetProcessesByName(ConfigurationUtil.GetIKeyProcessName()).Any(p => p.Id == keyProcess.Id); i++)
+            {
+                Thread.Sleep(50);
+            }
+        }
+
+        [Fact]
+        public void InstalledAndVersionFromRegistry()
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(IKEY_KEY))
+            {
+                key.SetValue("InstallPath", strDir);
+                key.SetValue("InstallerVer", "2.0.1");
+            }
+            File.WriteAllText(strDir + "CnEport.Pub.WebSocketServer.exe", "");
+            File.WriteAllText(strDir + "CnEport.Pub.WinService.exe", "");
+            IKeyUtil ikeyUtil = new IKeyUtil();
+
+            Assert.True(ikeyUtil.IsIKeyInstalled());
+            Assert.Equal("2.0.1", ikeyUtil.GetInstallerVersion());
+            File.Delete(strDir + "CnEport.Pub.WinService.exe");
+            Assert.False(ikeyUtil.IsIKeyInstalled());
+        }
+
+        [Fact]
+        public void ServiceStatusFollowsServiceAndKeyProcess()
+        {
+            IKeyUtil ikeyUtil = new IKeyUtil();
+            Assert.Equal(-3, ikeyUtil.IsServiceStatusOK());
+            RegisterService("/bin/sleep", ServiceStatus.Stopped);
+            Assert.Equal(-1, ikeyUtil.IsServiceStatusOK());
+            RegisterService("/bin/sleep", ServiceStatus.StartPending);
+            Assert.Equal(-2, ikeyUtil.IsServiceStatusOK());
+            RegisterService("/bin/sleep", ServiceStatus.Running);
+            StartKeyProcess();
+            Assert.Equal(0, ikeyUtil.IsServiceStatusOK());
+        }
+
+        [Fact]
+        public void RestartServerEndsKeyProcessAndStartsService()
+        {
+            RegisterService("/bin/sleep", ServiceStatus.Stopped);
+            StartKeyProcess();
+
+            Assert.True(new IKeyUtil().RestartServer(false));
+            Assert.Equal((int)ServiceStatus.Running, ServiceStatusValue());
+            Assert.True(keyProcess.WaitForExit(5000));
+        }
+
+        [Fact]
+        public void RestartServerWithoutServiceFails()
+        {
+            Assert.False(new IKeyUtil().RestartServer(false));
+        }
+
+        private enum ServiceStatus
+        {
+            Stopped = 1,
+            StartPending = 2,
+            Running = 4
+        }
+    }
+}
