@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.ServiceProcess;
 using System.Threading;
 using Microsoft.Win32;
 using norlatec.iKeyHelper;
@@ -36,20 +37,12 @@ namespace iKeyHelper.Tests
             Directory.Delete(strDir, true);
         }
 
-        private static void RegisterService(string strImagePath, ServiceStatus status)
+        private static void RegisterService(ServiceControllerStatus status)
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SERVICE_KEY))
             {
-                key.SetValue("ImagePath", strImagePath);
+                key.SetValue("ImagePath", "/bin/sleep");
                 key.SetValue("Status", (int)status, RegistryValueKind.DWord);
-            }
-        }
-
-        private static object ServiceStatusValue()
-        {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(SERVICE_KEY))
-            {
-                return key.GetValue("Status");
             }
         }
 
@@ -88,11 +81,11 @@ namespace iKeyHelper.Tests
         {
             IKeyUtil ikeyUtil = new IKeyUtil();
             Assert.Equal(-3, ikeyUtil.IsServiceStatusOK());
-            RegisterService("/bin/sleep", ServiceStatus.Stopped);
+            RegisterService(ServiceControllerStatus.Stopped);
             Assert.Equal(-1, ikeyUtil.IsServiceStatusOK());
-            RegisterService("/bin/sleep", ServiceStatus.StartPending);
+            RegisterService(ServiceControllerStatus.StartPending);
             Assert.Equal(-2, ikeyUtil.IsServiceStatusOK());
-            RegisterService("/bin/sleep", ServiceStatus.Running);
+            RegisterService(ServiceControllerStatus.Running);
             StartKeyProcess();
             Assert.Equal(0, ikeyUtil.IsServiceStatusOK());
         }
@@ -100,11 +93,11 @@ namespace iKeyHelper.Tests
         [Fact]
         public void RestartServerEndsKeyProcessAndStartsService()
         {
-            RegisterService("/bin/sleep", ServiceStatus.Stopped);
+            RegisterService(ServiceControllerStatus.Stopped);
             StartKeyProcess();
 
             Assert.True(new IKeyUtil().RestartServer(false));
-            Assert.Equal((int)ServiceStatus.Running, ServiceStatusValue());
+            Assert.Equal((int)ServiceControllerStatus.Running, Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + SERVICE_KEY, "Status", null));
             Assert.True(keyProcess.WaitForExit(5000));
         }
 
@@ -112,13 +105,6 @@ namespace iKeyHelper.Tests
         public void RestartServerWithoutServiceFails()
         {
             Assert.False(new IKeyUtil().RestartServer(false));
-        }
-
-        private enum ServiceStatus
-        {
-            Stopped = 1,
-            StartPending = 2,
-            Running = 4
         }
     }
 }
