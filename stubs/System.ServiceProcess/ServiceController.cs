@@ -55,7 +55,7 @@ namespace System.ServiceProcess
         public void Start()
         {
             string strImagePath = GetValue("ImagePath") as string;
-            if (strImagePath == null || !File.Exists(strImagePath))
+            if (!File.Exists(strImagePath))
             {
                 throw new InvalidOperationException("Cannot start service " + ServiceName + ": no program " + strImagePath);
             }
