@@ -49,10 +49,10 @@ namespace iKeyHelper.Tests
         // A copy of /bin/sleep under the configured IKeyProcessName, waited for until it runs under that name.
         private void StartKeyProcess()
         {
-            string strProgram = strDir + ConfigurationUtil.GetIKeyProcessName();
-            File.Copy("/bin/sleep", strProgram);
-            keyProcess = Process.Start(strProgram, "60");
-            for (int i = 0; i < 100 && !Process.GetProcessesByName(ConfigurationUtil.GetIKeyProcessName()).Any(p => p.Id == keyProcess.Id); i++)
+            string strName = ConfigurationUtil.GetIKeyProcessName();
+            File.Copy("/bin/sleep", strDir + strName);
+            keyProcess = Process.Start(strDir + strName, "60");
+            for (int i = 0; i < 100 && !Process.GetProcessesByName(strName).Any(p => p.Id == keyProcess.Id); i++)
             {
                 Thread.Sleep(50);
             }
