@@ -101,7 +101,7 @@ namespace norlatec.iKeyHelper
                         strMinVer = strMinVer.Substring(0, strMinVer.Length - 1);
                         while (strMinVer.Split('.').Length < 4)
                         { strMinVer += ".0"; }
-                        return new System.Version(this.Version) > new System.Version(strMinVer);
+                        return new System.Version(this.Version) >= new System.Version(strMinVer);
                     }
                     // Without "+" this is a plain prefix test: "IE 11" accepts "11.0.9600" and
                     // also "110".

@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
+using System.Threading.Tasks;
 
 namespace norlatec.iKeyHelper
 {
@@ -54,11 +55,13 @@ namespace norlatec.iKeyHelper
                         }
                     }
 
+                    // Stop only asks the service to stop, so the stop is waited for before Start.
                     // Stop errors are ignored so that an already stopped service still reaches
                     // Start.
                     try
                     {
                         service.Stop();
+                        service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                     }
                     catch
                     {
@@ -107,17 +110,22 @@ namespace norlatec.iKeyHelper
                     processStartInfo.UseShellExecute = false;
                     processStartInfo.FileName = strInstallPath + @"InstallUtil.exe";
                     processStartInfo.Arguments = " /u \"" + strInstallPath + @"CnEport.Pub.WinService.exe" + "\"";
-                    var process = Process.Start(processStartInfo);
-                    process.WaitForExit();
-                    string strErr = process.StandardError.ReadToEnd();
-                    // Any text on standard error counts as failure, whatever the exit code.
-                    if (strErr != null && strErr.Trim().Length > 0)
+                    using (var process = Process.Start(processStartInfo))
                     {
-                        logger.WriteInfoLog("RestartServer->服务卸载报错:" + strErr);
-                        return false;
+                        // Standard output is read in the background while standard error is read,
+                        // so that neither pipe fills up and blocks the installer.
+                        Task<string> taskMsg = process.StandardOutput.ReadToEndAsync();
+                        string strErr = process.StandardError.ReadToEnd();
+                        process.WaitForExit();
+                        // Any text on standard error counts as failure, whatever the exit code.
+                        if (strErr != null && strErr.Trim().Length > 0)
+                        {
+                            logger.WriteInfoLog("RestartServer->服务卸载报错:" + strErr);
+                            return false;
+                        }
+                        string strMsg = taskMsg.Result;
+                        logger.WriteInfoLog("RestartServer->服务卸载成功." + strMsg);
                     }
-                    string strMsg = process.StandardOutput.ReadToEnd();
-                    logger.WriteInfoLog("RestartServer->服务卸载成功." + strMsg);
                     // Clearing the flag lets the install block below run in the same call.
                     bNeedUninstall = false;
                 }
@@ -138,18 +146,22 @@ namespace norlatec.iKeyHelper
                         processStartInfo.UseShellExecute = false;
                         processStartInfo.FileName = strInstallPath + @"InstallUtil.exe";
                         processStartInfo.Arguments = "\"" + strInstallPath + @"CnEport.Pub.WinService.exe" + "\"";
-                        var process = Process.Start(processStartInfo);
-                        process.WaitForExit();
-                        string strErr = process.StandardError.ReadToEnd();
-                        if (strErr != null && strErr.Trim().Length > 0)
+                        using (var process = Process.Start(processStartInfo))
                         {
-                            logger.WriteInfoLog("RestartServer->服务安装报错:" + strErr);
-                            return false;
+                            // Read as in the uninstall above, so that a full pipe blocks neither side.
+                            Task<string> taskMsg = process.StandardOutput.ReadToEndAsync();
+                            string strErr = process.StandardError.ReadToEnd();
+                            process.WaitForExit();
+                            if (strErr != null && strErr.Trim().Length > 0)
+                            {
+                                logger.WriteInfoLog("RestartServer->服务安装报错:" + strErr);
+                                return false;
+                            }
+                            // The retry after install passes false, so a second Start failure returns
+                            // false instead of reinstalling again.
+                            string strMsg = taskMsg.Result;
+                            logger.WriteInfoLog("RestartServer->服务卸载成功!" + strMsg);
                         }
-                        // The retry after install passes false, so a second Start failure returns
-                        // false instead of reinstalling again.
-                        string strMsg = process.StandardOutput.ReadToEnd();
-                        logger.WriteInfoLog("RestartServer->服务卸载成功!" + strMsg);
 
                         //重新启动服务
                         return RestartServer(false);

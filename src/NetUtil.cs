@@ -103,9 +103,17 @@ namespace norlatec.iKeyHelper
             //3. 开启客户端
             System.Threading.Thread.Sleep(1000); //休眠一下
             // The 1 s pause only gives the listener time to start; if it has not started, the
-            // client connect throws. Client exceptions are not caught in this method.
+            // client connect throws. A client exception, such as a failed handshake, is reported
+            // as false.
             ClientDelegate clientDelegate = new ClientDelegate(ClientMethod);
-            clientDelegate.Invoke(port);
+            try
+            {
+                clientDelegate.Invoke(port);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
 
             //4. 等待服务器线程返回结果 
             while (!svrIAR.IsCompleted)
@@ -170,44 +178,51 @@ namespace norlatec.iKeyHelper
             // Listens on loopback only and accepts exactly one connection.
             TcpListener listner = new TcpListener(IPAddress.Parse("127.0.0.1"), port); //服务器在本机的TcpListener对象
             listner.Start();
-            TcpClient client = listner.AcceptTcpClient();
-            // The password for eport.pfx comes from the appSettings key CertPwd.
-            string strCertPwd = System.Configuration.ConfigurationManager.AppSettings["CertPwd"];
-            X509Certificate2 serverCertificate =
-                new X509Certificate2(AppDomain.CurrentDomain.BaseDirectory + @"eport.pfx", strCertPwd);
-
-            // 注:SslStream可类似 NetworkStream操作
-            SslStream sslStream = new SslStream(client.GetStream(), false);
-            sslStream.ReadTimeout = 5000; //Timeout设置短些，以便快速认证时可正常工作。
-            sslStream.WriteTimeout = 5000;
-            // No client certificate is required, revocation checking is on, and only TLS 1.0 is
-            // allowed, matching ClientMethod.
-            sslStream.AuthenticateAsServer(serverCertificate, false, SslProtocols.Tls, true);
-
-            byte[] buffer = new byte[128];
-            StringBuilder messageData = new StringBuilder();
-            int bytes = -1;
-
-            do
+            // The listener is stopped once its one connection is accepted, and the connection is
+            // closed on every way out, so that a failing server never leaves the client waiting.
+            using (TcpClient client = listner.AcceptTcpClient())
             {
-                bytes = sslStream.Read(buffer, 0, buffer.Length);
+                listner.Stop();
+                // The password for eport.pfx comes from the appSettings key CertPwd.
+                string strCertPwd = System.Configuration.ConfigurationManager.AppSettings["CertPwd"];
+                X509Certificate2 serverCertificate =
+                    new X509Certificate2(AppDomain.CurrentDomain.BaseDirectory + @"eport.pfx", strCertPwd);
 
-                // Use Decoder class to convert from bytes to ASCII
-                // in case a character spans two buffers.
-                Decoder decoder = Encoding.ASCII.GetDecoder();
-                char[] chars = new char[decoder.GetCharCount(buffer, 0, bytes)];
-                decoder.GetChars(buffer, 0, bytes, chars, 0);
-                messageData.Append(chars);
-
-                // Check for EOF or an empty message.
-                if (messageData.ToString().IndexOf("") != -1)
+                // 注:SslStream可类似 NetworkStream操作
+                using (SslStream sslStream = new SslStream(client.GetStream(), false))
                 {
-                    break;
+                    sslStream.ReadTimeout = 5000; //Timeout设置短些，以便快速认证时可正常工作。
+                    sslStream.WriteTimeout = 5000;
+                    // No client certificate is required, revocation checking is on, and only TLS 1.0 is
+                    // allowed, matching ClientMethod.
+                    sslStream.AuthenticateAsServer(serverCertificate, false, SslProtocols.Tls, true);
+
+                    byte[] buffer = new byte[128];
+                    StringBuilder messageData = new StringBuilder();
+                    int bytes = -1;
+
+                    do
+                    {
+                        bytes = sslStream.Read(buffer, 0, buffer.Length);
+
+                        // Use Decoder class to convert from bytes to ASCII
+                        // in case a character spans two buffers.
+                        Decoder decoder = Encoding.ASCII.GetDecoder();
+                        char[] chars = new char[decoder.GetCharCount(buffer, 0, bytes)];
+                        decoder.GetChars(buffer, 0, bytes, chars, 0);
+                        messageData.Append(chars);
+
+                        // Check for EOF or an empty message.
+                        if (messageData.ToString().IndexOf("") != -1)
+                        {
+                            break;
+                        }
+                    } while (bytes != 0);
+                    string str = messageData.ToString();
+                    // True only if the received text is exactly "W".
+                    return "W".Equals(str);
                 }
-            } while (bytes != 0);
-            string str = messageData.ToString();
-            // True only if the received text is exactly "W".
-            return "W".Equals(str);
+            }
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using norlatec.iKeyHelper;
 using Xunit;
@@ -99,6 +100,27 @@ namespace iKeyHelper.Tests
             Assert.True(new IKeyUtil().RestartServer(false));
             Assert.Equal((int)ServiceControllerStatus.Running, Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + SERVICE_KEY, "Status", null));
             Assert.True(keyProcess.WaitForExit(5000));
+        }
+
+        [Fact]
+        public async Task RestartServerReinstallsWhenStartFails()
+        {
+            // The service's program is missing until InstallUtil.exe installs it; both runs print more than a pipe holds.
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(IKEY_KEY))
+            {
+                key.SetValue("InstallPath", strDir);
+            }
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SERVICE_KEY))
+            {
+                key.SetValue("ImagePath", strDir + "CnEport.Pub.WinService.exe");
+            }
+            File.WriteAllText(strDir + "InstallUtil.exe", "#!/bin/sh\nseq 30000\n[ \"$1\" = /u ] || touch \"$1\"\n");
+            Process.Start("chmod", "+x " + strDir + "InstallUtil.exe").WaitForExit();
+
+            Task<bool> taskRestart = Task.Run(() => new IKeyUtil().RestartServer(true));
+            Assert.Same(taskRestart, await Task.WhenAny(taskRestart, Task.Delay(20000)));
+            Assert.True(await taskRestart);
+            Assert.Equal((int)ServiceControllerStatus.Running, Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + SERVICE_KEY, "Status", null));
         }
 
         [Fact]

@@ -37,16 +37,24 @@ namespace iKeyHelper.Tests
         {
             // A program's folder ends with a separator, which NetUtil joins with eport.pfx and eport.cer;
             // xunit's own domain leaves it off, so the check runs in a domain set up as a program's.
+            string strBase = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            Assert.Equal(true, SSLCheckInDomain(strBase + Path.DirectorySeparatorChar));
+            // Without it the certificate files are not found: the client fails, and the check says false.
+            Assert.Equal(false, SSLCheckInDomain(strBase));
+        }
+
+        private static object SSLCheckInDomain(string strBase)
+        {
             AppDomainSetup setup = new AppDomainSetup
             {
-                ApplicationBase = AppDomain.CurrentDomain.BaseDirectory + Path.DirectorySeparatorChar,
+                ApplicationBase = strBase,
                 ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile
             };
             AppDomain domain = AppDomain.CreateDomain("ssl", null, setup);
             try
             {
                 domain.DoCallBack(RunSSLCheck);
-                Assert.Equal(true, domain.GetData("ssl"));
+                return domain.GetData("ssl");
             }
             finally
             {

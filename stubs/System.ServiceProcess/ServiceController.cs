@@ -67,6 +67,22 @@ namespace System.ServiceProcess
             SetStatus(ServiceControllerStatus.Stopped);
         }
 
+        /// <summary>
+        /// 等待服务进入指定状态,超时抛出TimeoutException
+        /// </summary>
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            DateTime dtEnd = DateTime.UtcNow + timeout;
+            while (Status != desiredStatus)
+            {
+                if (DateTime.UtcNow >= dtEnd)
+                {
+                    throw new TimeoutException("Service " + ServiceName + " did not reach " + desiredStatus);
+                }
+                Threading.Thread.Sleep(250);
+            }
+        }
+
         private object GetValue(string strName)
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(SERVICES_KEY + "\\" + ServiceName))
