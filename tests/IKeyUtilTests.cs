@@ -38,11 +38,11 @@ namespace iKeyHelper.Tests
             Directory.Delete(strDir, true);
         }
 
-        private static void RegisterService(ServiceControllerStatus status)
+        private static void RegisterService(ServiceControllerStatus status, string strImagePath = "/bin/sleep")
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SERVICE_KEY))
             {
-                key.SetValue("ImagePath", "/bin/sleep");
+                key.SetValue("ImagePath", strImagePath);
                 key.SetValue("Status", (int)status, RegistryValueKind.DWord);
             }
         }
@@ -110,10 +110,7 @@ namespace iKeyHelper.Tests
             {
                 key.SetValue("InstallPath", strDir);
             }
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SERVICE_KEY))
-            {
-                key.SetValue("ImagePath", strDir + "CnEport.Pub.WinService.exe");
-            }
+            RegisterService(ServiceControllerStatus.Stopped, strDir + "CnEport.Pub.WinService.exe");
             File.WriteAllText(strDir + "InstallUtil.exe", "#!/bin/sh\nseq 30000\n[ \"$1\" = /u ] || touch \"$1\"\n");
             Process.Start("chmod", "+x " + strDir + "InstallUtil.exe").WaitForExit();
 
